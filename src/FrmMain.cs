@@ -79,7 +79,14 @@ namespace DtmfDetector
         private void tsbWav_Click(object sender, EventArgs e)
         {
             if (ofdWav.ShowDialog() == DialogResult.Cancel) return;
-            DetectWav(ofdWav.FileName);
+            try
+            {
+                DetectWav(ofdWav.FileName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
         /// <summary>
         /// マイクボタンがクリックされた場合
@@ -105,6 +112,8 @@ namespace DtmfDetector
             if (tsbPlay.Checked = !tsbPlay.Checked)
             {
                 tsbPlay.Image = Properties.Resources.pause;
+                //停止前の検出が続いていれば、そのまま続けさせる
+                if (methodRunning) return;
                 if (tsbMic.Checked) DetectInput();
                 if (tsbSpeaker.Checked) DetectOutput();
             }
@@ -138,12 +147,24 @@ namespace DtmfDetector
             tslStatus.Text = "Listening to speaker";
             detectDelegate.BeginInvoke(ar =>
                 {
+                    Exception error = null;
+                    try
+                    {
+                        detectDelegate.EndInvoke(ar);
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
                     if (ar.IsCompleted && !IsDisposed)
                     {
                         Invoke(new MethodInvoker(() =>
                         {
                             tsbMic.Enabled = tsbSpeaker.Enabled = tsbWav.Enabled = true;
                             tslStatus.Text = "Stand-by";
+                            tsbPlay.Checked = false;
+                            tsbPlay.Image = Properties.Resources.play;
+                            if (error != null) MessageBox.Show(error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }));
                     }
                     methodRunning = false;
@@ -203,12 +224,24 @@ namespace DtmfDetector
             tslStatus.Text = "解析中";
             detectDelegate.BeginInvoke(ar =>
             {
+                Exception error = null;
+                try
+                {
+                    detectDelegate.EndInvoke(ar);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
                 if (ar.IsCompleted && !IsDisposed)
                 {
                     Invoke(new MethodInvoker(() =>
                     {
                         tsbMic.Enabled = tsbSpeaker.Enabled = tsbWav.Enabled = true;
                         tslStatus.Text = "待機中";
+                        tsbPlay.Checked = false;
+                        tsbPlay.Image = Properties.Resources.play;
+                        if (error != null) MessageBox.Show(error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }));
                 }
                 methodRunning = false;

@@ -77,10 +77,10 @@ namespace DtmfDetector.Tests
 
         private static ToolStripItem Item(Form form, string name) => ((ToolStrip)form.Controls["toolStrip1"]).Items[name];
 
-        private static void WaitFor(Func<bool> condition)
+        private static void WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             Stopwatch watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 10000)
+            while (!condition() && watch.ElapsedMilliseconds < milliseconds)
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
@@ -105,6 +105,11 @@ namespace DtmfDetector.Tests
                 Assert.Equal("解析中", Item(form, "tslStatus").Text);
                 Assert.False(Item(form, "tsbWav").Enabled);
                 WaitFor(() => form.Controls["txtDetect"].Text == "123");
+                Assert.Equal("123", form.Controls["txtDetect"].Text);
+                // pause and play again before the capture polls: it goes on, and no second capture hears the keys again
+                Item(form, "tsbPlay").PerformClick();
+                Item(form, "tsbPlay").PerformClick();
+                WaitFor(() => form.Controls["txtDetect"].Text != "123", 2000);
                 Assert.Equal("123", form.Controls["txtDetect"].Text);
                 Item(form, "tsbPlay").PerformClick();
                 WaitFor(() => Item(form, "tsbWav").Enabled);
