@@ -129,7 +129,7 @@ namespace DtmfDetector
         /// <param name="wav">WAVEファイル</param>
         public void DetectWav(String wav)
         {
-            StringBuilder builder = new StringBuilder(); ;
+            StringBuilder builder = new StringBuilder();
             using (WaveFileReader waveFile = new WaveFileReader(wav)) //ファイルストリームを開く
             {
                 //トーンを取り出してリストに格納していく
